@@ -341,10 +341,9 @@ namespace CableFirmwareInitializer
 					// loop leaves the part erased and partly programmed.
 					ftdiInterface.EraseFirmware();
 				
-					// Writes 128-byte blocks from address 0x2000 up to, not including, 0xE780.
-					// That range holds only the code, so the trailer stamped at 0xE780 is never
-					// sent.
-					for(int i = 0x2000;i<0xE780;i+=128)
+					// Writes 128-byte blocks from address 0x2000 up to, not including, 0xE800:
+					// the code and the trailer stamped at 0xE780.
+					for(int i = 0x2000;i<0xE800;i+=128)
 					{
 						byte[] firmwareData = new byte[128];
 						Array.Copy(firmwareDataBase,i-0x2000,firmwareData,0,128);

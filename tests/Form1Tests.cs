@@ -132,10 +132,12 @@ namespace Tests
 			string firmwareFile = Path.GetTempFileName();
 			File.WriteAllBytes(firmwareFile, new byte[] {0x12, 0x34, 0x00, 0x01});
 			control("textBoxFirmware").Text = firmwareFile;
-			Assert.Matches("^\\.+Finished\\.$", click("buttonProgramFirmware_Click"));
+			Assert.Equal(new string('.', 400) + "Finished.", click("buttonProgramFirmware_Click"));
 			byte[] memory = File.ReadAllBytes(memoryFile);
 			Assert.Equal(new byte[] {0x12, 0x34, 0x00, 0x01, 0xFF}, new ArraySegment<byte>(memory, 21, 5));
 			Assert.Equal(0xFF, memory[21 + 0xC77F]);
+			// Sum and XOR run over 0xC780 bytes: the file's two words and 0x63BE words of 0xFFFF.
+			Assert.Equal(new byte[] {0x12, 0x35, 0xAE, 0x77, 0xF0, 0x0D}, new ArraySegment<byte>(memory, 21 + 0xC780, 6));
 
 			unplugCable();
 			string log = click("buttonProgramFirmware_Click");
