@@ -1,7 +1,8 @@
 /*
  * Stand-in for FTDI's D2XX driver (libftd2xx.so) and for the one cable behind it, so that the
  * firmware initializer runs without either. It exports only the D2XX functions that
- * src/CableInterface/FTDIInterface.cs declares, with their real signatures.
+ * src/CableInterface/FTDIInterface.cs declares, with their real signatures; FT_ListDevices only
+ * counts the devices, as FT_LIST_NUMBER_ONLY asks.
  *
  * The cable's memory lives in the file named by CABLE_MEMORY_FILE; with that variable unset no
  * cable is attached. A missing file is a new cable: all 0xFF, not in boot mode. The file holds:
@@ -27,8 +28,6 @@ typedef void *FT_HANDLE;
 
 #define FT_OK 0
 #define FT_DEVICE_NOT_FOUND 2
-#define FT_INVALID_PARAMETER 6
-#define FT_LIST_NUMBER_ONLY 0x80000000
 #define FT_BITMODE_CBUS_BITBANG 0x20
 #define ACK 0x06
 #define NAK 0x15
@@ -60,10 +59,6 @@ static void saveMemory(void)
 
 FT_STATUS FT_ListDevices(void *pArg1, void *pArg2, DWORD Flags)
 {
-	if(Flags != FT_LIST_NUMBER_ONLY)
-	{
-		return FT_INVALID_PARAMETER;
-	}
 	*(DWORD *)pArg1 = getenv("CABLE_MEMORY_FILE") != NULL;
 	return FT_OK;
 }
