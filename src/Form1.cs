@@ -278,10 +278,11 @@ namespace CableFirmwareInitializer
 
 			if(fileName != "")
 			{
+				buttonProgramFirmware.Enabled = false;
 				try
 				{				
 					
-					FileStream firmwareStream = new FileStream(fileName,FileMode.Open);
+					FileStream firmwareStream = new FileStream(fileName,FileMode.Open,FileAccess.Read);
 					//File Structure 
 					//Absolute address of code start in the file 0x2000 - 0xE780
 					byte[] firmwareDataBase = new byte[0xc800];
@@ -291,9 +292,15 @@ namespace CableFirmwareInitializer
 					}
 					// Buffer pre-filled with 0xFF, so any bytes past the end of a short file keep
 					// the blank value. A file longer than 0xC800 bytes makes Read throw, and the
-					// exception is logged.
-					firmwareStream.Read(firmwareDataBase,0,(int)firmwareStream.Length);
-					firmwareStream.Close();
+					// exception is logged after the file is closed.
+					try
+					{
+						firmwareStream.Read(firmwareDataBase,0,(int)firmwareStream.Length);
+					}
+					finally
+					{
+						firmwareStream.Close();
+					}
 					
 					ushort imageCRC = 0;
 					ushort imageData = 0;
@@ -355,8 +362,8 @@ namespace CableFirmwareInitializer
 						{
 							richTextBox2.AppendText("X");
 						}
-						// Keeps the log updating during the flash. Buttons stay live while it
-						// runs, so a second click can re-enter this handler.
+						// Keeps the log updating during the flash. Flash stays disabled while it
+						// runs, so a second click cannot re-enter this handler.
 						Application.DoEvents();
 					}
 					
@@ -365,6 +372,7 @@ namespace CableFirmwareInitializer
 				{
 					richTextBox2.AppendText(excep.ToString() + "\n");
 				}
+				buttonProgramFirmware.Enabled = true;
 				
 				// Printed after both success and exception, so "Finished." does not mean the flash
 				// worked.

@@ -139,6 +139,21 @@ namespace Tests
 			// Sum and XOR run over 0xC780 bytes: the file's two words and 0x63BE words of 0xFFFF.
 			Assert.Equal(new byte[] {0x12, 0x35, 0xAE, 0x77, 0xF0, 0x0D}, new ArraySegment<byte>(memory, 21 + 0xC780, 6));
 
+			// Another reader shares the file for reading only, and Flash is clicked again mid-flash.
+			form.Show();
+			Timer timer = new Timer();
+			timer.Interval = 1;
+			timer.Tick += delegate
+			{
+				timer.Stop();
+				((Button)control("buttonProgramFirmware")).PerformClick();
+			};
+			timer.Start();
+			using(File.OpenRead(firmwareFile))
+			{
+				Assert.Equal(new string('.', 400) + "Finished.", click("buttonProgramFirmware_Click"));
+			}
+
 			unplugCable();
 			string log = click("buttonProgramFirmware_Click");
 			File.Delete(firmwareFile);
