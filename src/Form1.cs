@@ -36,7 +36,7 @@ namespace CableFirmwareInitializer
 		private System.Windows.Forms.TextBox textBoxSerial;
 		private System.Windows.Forms.Button button1;
 		private System.Windows.Forms.Button button2;
-		private System.Windows.Forms.RichTextBox richTextBox2;
+		private System.Windows.Forms.RichTextBox richTextBoxLog;
 
 
 		public Form1()
@@ -58,15 +58,15 @@ namespace CableFirmwareInitializer
 			byte[] numOfDevices = new byte[4];
 			FTDIInterface.FT_ListDevices(numOfDevices,null,FTDIInterface.FT_LIST_NUMBER_ONLY);
 
-			richTextBox2.AppendText(numOfDevices[0].ToString() + "\n");
+			richTextBoxLog.AppendText(numOfDevices[0].ToString() + "\n");
 
 			if(ftdiInterface.CableConnected)
 			{
-				richTextBox2.AppendText("Found Serial #: 0x" + ftdiInterface.SerialNumber.ToString("X8") + "\n");
+				richTextBoxLog.AppendText("Found Serial #: 0x" + ftdiInterface.SerialNumber.ToString("X8") + "\n");
 			}
 			else
 			{
-				richTextBox2.AppendText("No Device Found\n");
+				richTextBoxLog.AppendText("No Device Found\n");
 			}
 		}
 
@@ -137,7 +137,7 @@ namespace CableFirmwareInitializer
             this.textBoxFirmware = new System.Windows.Forms.TextBox();
             this.buttonProgramFirmware = new System.Windows.Forms.Button();
             this.buttonFTDIScan = new System.Windows.Forms.Button();
-            this.richTextBox2 = new System.Windows.Forms.RichTextBox();
+            this.richTextBoxLog = new System.Windows.Forms.RichTextBox();
             this.button1 = new System.Windows.Forms.Button();
             this.button2 = new System.Windows.Forms.Button();
             this.groupBox8.SuspendLayout();
@@ -219,16 +219,16 @@ namespace CableFirmwareInitializer
             this.buttonFTDIScan.Text = "Scan";
             this.buttonFTDIScan.Click += new System.EventHandler(this.buttonFTDIScan_Click);
             // 
-            // richTextBox2
+            // richTextBoxLog
             // 
-            this.richTextBox2.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
+            this.richTextBoxLog.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
                         | System.Windows.Forms.AnchorStyles.Left)
                         | System.Windows.Forms.AnchorStyles.Right)));
-            this.richTextBox2.Location = new System.Drawing.Point(298, 12);
-            this.richTextBox2.Name = "richTextBox2";
-            this.richTextBox2.Size = new System.Drawing.Size(324, 188);
-            this.richTextBox2.TabIndex = 3;
-            this.richTextBox2.Text = "";
+            this.richTextBoxLog.Location = new System.Drawing.Point(298, 12);
+            this.richTextBoxLog.Name = "richTextBoxLog";
+            this.richTextBoxLog.Size = new System.Drawing.Size(324, 188);
+            this.richTextBoxLog.TabIndex = 3;
+            this.richTextBoxLog.Text = "";
             // 
             // button1
             // 
@@ -257,7 +257,7 @@ namespace CableFirmwareInitializer
             this.Controls.Add(this.button1);
             this.Controls.Add(this.groupBox12);
             this.Controls.Add(this.groupBox8);
-            this.Controls.Add(this.richTextBox2);
+            this.Controls.Add(this.richTextBoxLog);
             this.Controls.Add(this.buttonFTDIScan);
             this.MinimumSize = new System.Drawing.Size(650, 250);
             this.Name = "Form1";
@@ -356,11 +356,11 @@ namespace CableFirmwareInitializer
 						Array.Copy(firmwareDataBase,i-0x2000,firmwareData,0,128);
 						if(ftdiInterface.programFirmwareData((ushort)i,firmwareData))
 						{
-							richTextBox2.AppendText(".");
+							richTextBoxLog.AppendText(".");
 						}
 						else
 						{
-							richTextBox2.AppendText("X");
+							richTextBoxLog.AppendText("X");
 						}
 						// Keeps the log updating during the flash. Flash stays disabled while it
 						// runs, so a second click cannot re-enter this handler.
@@ -370,13 +370,13 @@ namespace CableFirmwareInitializer
 				}
 				catch(Exception excep)
 				{
-					richTextBox2.AppendText(excep.ToString() + "\n");
+					richTextBoxLog.AppendText(excep.ToString() + "\n");
 				}
 				buttonProgramFirmware.Enabled = true;
 				
 				// Printed after both success and exception, so "Finished." does not mean the flash
 				// worked.
-				richTextBox2.AppendText("Finished.");			
+				richTextBoxLog.AppendText("Finished.");			
 			}
 			else
 			{
@@ -386,7 +386,7 @@ namespace CableFirmwareInitializer
 
 		private void buttonProgramSerial_Click(object sender, System.EventArgs e)
 		{
-			richTextBox2.Clear();
+			richTextBoxLog.Clear();
 			int hexCharsInString = 0;
 			foreach(char checkChar in textBoxSerial.Text)
 			{
@@ -431,7 +431,7 @@ namespace CableFirmwareInitializer
 			// before any device access.
 			if(newSerialNumber.Length != 4)
 			{
-				richTextBox2.AppendText("\nWrong length for serial #\n");
+				richTextBoxLog.AppendText("\nWrong length for serial #\n");
 				return;
 			}
 
@@ -441,26 +441,26 @@ namespace CableFirmwareInitializer
 				(newSerialNumber[2] << 8) +
 				(newSerialNumber[3] << 0));
 
-			richTextBox2.AppendText("Calculating keys with serial # 0x" + SSNReal.ToString("X8") + "\n");
+			richTextBoxLog.AppendText("Calculating keys with serial # 0x" + SSNReal.ToString("X8") + "\n");
 			byte[] packet = ftdiInterface.calculateSerialKeys(SSNReal,0,1);
 			// Shows only the first 16 bytes of the returned packet and indexes them directly, so a
 			// packet under 16 bytes throws.
 			for(UInt32 increment = 0;increment <= 15;increment++)
 			{
-				richTextBox2.AppendText(packet[increment].ToString("X2") + " ");
+				richTextBoxLog.AppendText(packet[increment].ToString("X2") + " ");
 			}
-			richTextBox2.AppendText("\n");
+			richTextBoxLog.AppendText("\n");
 
-			richTextBox2.AppendText("Programming Keys:...\n");
+			richTextBoxLog.AppendText("Programming Keys:...\n");
 			if(ftdiInterface.programSerialKeys(SSNReal,0,1))
 			{
-				richTextBox2.AppendText("Success!\n");
+				richTextBoxLog.AppendText("Success!\n");
 				// Advances the field to the next serial only on success. Adding 1 to 0xFFFFFFFF
 				// wraps to 00000000.
 				textBoxSerial.Text = (SSNReal + 1).ToString("X8");
 
 			} else {
-				richTextBox2.AppendText("Failure...\n");
+				richTextBoxLog.AppendText("Failure...\n");
 
 			}
 		}	
@@ -559,11 +559,11 @@ namespace CableFirmwareInitializer
 			try
 			{
 				ftdiInterface.ResetCable();
-				this.richTextBox2.AppendText("Successfully entered boot mode\n");
+				this.richTextBoxLog.AppendText("Successfully entered boot mode\n");
 			}
 			catch
 			{
-				this.richTextBox2.AppendText("Failed to enter boot mode\n");
+				this.richTextBoxLog.AppendText("Failed to enter boot mode\n");
 			}
 		}
 

@@ -35,9 +35,9 @@ namespace Tests
 
 		private string click(string handler)
 		{
-			control("richTextBox2").Text = "";
+			control("richTextBoxLog").Text = "";
 			typeof(Form1).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] {null, EventArgs.Empty});
-			return control("richTextBox2").Text;
+			return control("richTextBoxLog").Text;
 		}
 
 		private void unplugCable()
