@@ -34,7 +34,7 @@ namespace CableFirmwareInitializer
 		private System.Windows.Forms.Label label7;
 		private System.Windows.Forms.TextBox textBoxFirmware;
 		private System.Windows.Forms.TextBox textBoxSerial;
-		private System.Windows.Forms.Button button1;
+		private System.Windows.Forms.Button buttonBootMode;
 		private System.Windows.Forms.Button button2;
 		private System.Windows.Forms.RichTextBox richTextBoxLog;
 
@@ -138,7 +138,7 @@ namespace CableFirmwareInitializer
             this.buttonProgramFirmware = new System.Windows.Forms.Button();
             this.buttonFTDIScan = new System.Windows.Forms.Button();
             this.richTextBoxLog = new System.Windows.Forms.RichTextBox();
-            this.button1 = new System.Windows.Forms.Button();
+            this.buttonBootMode = new System.Windows.Forms.Button();
             this.button2 = new System.Windows.Forms.Button();
             this.groupBox8.SuspendLayout();
             this.groupBox12.SuspendLayout();
@@ -230,14 +230,14 @@ namespace CableFirmwareInitializer
             this.richTextBoxLog.TabIndex = 3;
             this.richTextBoxLog.Text = "";
             // 
-            // button1
+            // buttonBootMode
             // 
-            this.button1.Location = new System.Drawing.Point(217, 177);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(75, 23);
-            this.button1.TabIndex = 24;
-            this.button1.Text = "BootMode";
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            this.buttonBootMode.Location = new System.Drawing.Point(217, 177);
+            this.buttonBootMode.Name = "buttonBootMode";
+            this.buttonBootMode.Size = new System.Drawing.Size(75, 23);
+            this.buttonBootMode.TabIndex = 24;
+            this.buttonBootMode.Text = "BootMode";
+            this.buttonBootMode.Click += new System.EventHandler(this.buttonBootMode_Click);
             // 
             // button2
             // 
@@ -254,7 +254,7 @@ namespace CableFirmwareInitializer
             // 
             this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
             this.ClientSize = new System.Drawing.Size(634, 212);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.buttonBootMode);
             this.Controls.Add(this.groupBox12);
             this.Controls.Add(this.groupBox8);
             this.Controls.Add(this.richTextBoxLog);
@@ -551,7 +551,7 @@ namespace CableFirmwareInitializer
 			textBoxSerial.Text = newText;
 		}
 
-		private void button1_Click(object sender, System.EventArgs e)
+		private void buttonBootMode_Click(object sender, System.EventArgs e)
 		{
 			// BootMode is set before the reset so the cable restarts into boot mode. It stays true
 			// even if the reset throws.

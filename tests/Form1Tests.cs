@@ -164,10 +164,10 @@ namespace Tests
 		[Fact]
 		public void BootModeResetsCableIntoBootMode()
 		{
-			Assert.Equal("Successfully entered boot mode\n", click("button1_Click"));
+			Assert.Equal("Successfully entered boot mode\n", click("buttonBootMode_Click"));
 			Assert.Equal(1, File.ReadAllBytes(memoryFile)[20]);
 			unplugCable();
-			Assert.Equal("Failed to enter boot mode\n", click("button1_Click"));
+			Assert.Equal("Failed to enter boot mode\n", click("buttonBootMode_Click"));
 		}
 	}
 }
