@@ -35,7 +35,7 @@ namespace CableFirmwareInitializer
 		private System.Windows.Forms.TextBox textBoxFirmware;
 		private System.Windows.Forms.TextBox textBoxSerial;
 		private System.Windows.Forms.Button buttonBootMode;
-		private System.Windows.Forms.Button button2;
+		private System.Windows.Forms.Button buttonBrowseFirmware;
 		private System.Windows.Forms.RichTextBox richTextBoxLog;
 
 
@@ -139,7 +139,7 @@ namespace CableFirmwareInitializer
             this.buttonFTDIScan = new System.Windows.Forms.Button();
             this.richTextBoxLog = new System.Windows.Forms.RichTextBox();
             this.buttonBootMode = new System.Windows.Forms.Button();
-            this.button2 = new System.Windows.Forms.Button();
+            this.buttonBrowseFirmware = new System.Windows.Forms.Button();
             this.groupBox8.SuspendLayout();
             this.groupBox12.SuspendLayout();
             this.SuspendLayout();
@@ -183,7 +183,7 @@ namespace CableFirmwareInitializer
             // 
             // groupBox12
             // 
-            this.groupBox12.Controls.Add(this.button2);
+            this.groupBox12.Controls.Add(this.buttonBrowseFirmware);
             this.groupBox12.Controls.Add(this.textBoxFirmware);
             this.groupBox12.Controls.Add(this.buttonProgramFirmware);
             this.groupBox12.Location = new System.Drawing.Point(12, 64);
@@ -239,16 +239,16 @@ namespace CableFirmwareInitializer
             this.buttonBootMode.Text = "BootMode";
             this.buttonBootMode.Click += new System.EventHandler(this.buttonBootMode_Click);
             // 
-            // button2
+            // buttonBrowseFirmware
             // 
-            this.button2.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
-            this.button2.AutoSize = true;
-            this.button2.Location = new System.Drawing.Point(248, 13);
-            this.button2.Name = "button2";
-            this.button2.Size = new System.Drawing.Size(26, 23);
-            this.button2.TabIndex = 2;
-            this.button2.Text = "...";
-            this.button2.Click += new System.EventHandler(this.button2_Click);
+            this.buttonBrowseFirmware.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
+            this.buttonBrowseFirmware.AutoSize = true;
+            this.buttonBrowseFirmware.Location = new System.Drawing.Point(248, 13);
+            this.buttonBrowseFirmware.Name = "buttonBrowseFirmware";
+            this.buttonBrowseFirmware.Size = new System.Drawing.Size(26, 23);
+            this.buttonBrowseFirmware.TabIndex = 2;
+            this.buttonBrowseFirmware.Text = "...";
+            this.buttonBrowseFirmware.Click += new System.EventHandler(this.buttonBrowseFirmware_Click);
             // 
             // Form1
             // 
@@ -567,7 +567,7 @@ namespace CableFirmwareInitializer
 			}
 		}
 
-		private void button2_Click(object sender, System.EventArgs e)
+		private void buttonBrowseFirmware_Click(object sender, System.EventArgs e)
 		{
 			OpenFileDialog open = new OpenFileDialog();
 			

@@ -121,7 +121,7 @@ namespace Tests
 				}
 			};
 			timer.Start();
-			click("button2_Click");
+			click("buttonBrowseFirmware_Click");
 			File.Delete(firmwareFile);
 			Assert.Equal(firmwareFile, control("textBoxFirmware").Text);
 		}
