@@ -29,9 +29,9 @@ namespace CableFirmwareInitializer
 		/// </summary>
 		private System.ComponentModel.Container components = null;
 		private CableInterface3 ftdiInterface;
-		private System.Windows.Forms.GroupBox groupBox12;
-		private System.Windows.Forms.GroupBox groupBox8;
-		private System.Windows.Forms.Label label7;
+		private System.Windows.Forms.GroupBox groupBoxFirmware;
+		private System.Windows.Forms.GroupBox groupBoxPrivateKeys;
+		private System.Windows.Forms.Label labelSerial;
 		private System.Windows.Forms.TextBox textBoxFirmware;
 		private System.Windows.Forms.TextBox textBoxSerial;
 		private System.Windows.Forms.Button buttonBootMode;
@@ -129,32 +129,32 @@ namespace CableFirmwareInitializer
 		/// </summary>
 		private void InitializeComponent()
 		{
-            this.groupBox8 = new System.Windows.Forms.GroupBox();
+            this.groupBoxPrivateKeys = new System.Windows.Forms.GroupBox();
             this.buttonProgramSerial = new System.Windows.Forms.Button();
-            this.label7 = new System.Windows.Forms.Label();
+            this.labelSerial = new System.Windows.Forms.Label();
             this.textBoxSerial = new System.Windows.Forms.TextBox();
-            this.groupBox12 = new System.Windows.Forms.GroupBox();
+            this.groupBoxFirmware = new System.Windows.Forms.GroupBox();
             this.textBoxFirmware = new System.Windows.Forms.TextBox();
             this.buttonProgramFirmware = new System.Windows.Forms.Button();
             this.buttonFTDIScan = new System.Windows.Forms.Button();
             this.richTextBoxLog = new System.Windows.Forms.RichTextBox();
             this.buttonBootMode = new System.Windows.Forms.Button();
             this.buttonBrowseFirmware = new System.Windows.Forms.Button();
-            this.groupBox8.SuspendLayout();
-            this.groupBox12.SuspendLayout();
+            this.groupBoxPrivateKeys.SuspendLayout();
+            this.groupBoxFirmware.SuspendLayout();
             this.SuspendLayout();
             // 
-            // groupBox8
+            // groupBoxPrivateKeys
             // 
-            this.groupBox8.Controls.Add(this.buttonProgramSerial);
-            this.groupBox8.Controls.Add(this.label7);
-            this.groupBox8.Controls.Add(this.textBoxSerial);
-            this.groupBox8.Location = new System.Drawing.Point(12, 12);
-            this.groupBox8.Name = "groupBox8";
-            this.groupBox8.Size = new System.Drawing.Size(280, 46);
-            this.groupBox8.TabIndex = 19;
-            this.groupBox8.TabStop = false;
-            this.groupBox8.Text = "Calculate Private Keys";
+            this.groupBoxPrivateKeys.Controls.Add(this.buttonProgramSerial);
+            this.groupBoxPrivateKeys.Controls.Add(this.labelSerial);
+            this.groupBoxPrivateKeys.Controls.Add(this.textBoxSerial);
+            this.groupBoxPrivateKeys.Location = new System.Drawing.Point(12, 12);
+            this.groupBoxPrivateKeys.Name = "groupBoxPrivateKeys";
+            this.groupBoxPrivateKeys.Size = new System.Drawing.Size(280, 46);
+            this.groupBoxPrivateKeys.TabIndex = 19;
+            this.groupBoxPrivateKeys.TabStop = false;
+            this.groupBoxPrivateKeys.Text = "Calculate Private Keys";
             // 
             // buttonProgramSerial
             // 
@@ -165,13 +165,13 @@ namespace CableFirmwareInitializer
             this.buttonProgramSerial.Text = "Program";
             this.buttonProgramSerial.Click += new System.EventHandler(this.buttonProgramSerial_Click);
             // 
-            // label7
+            // labelSerial
             // 
-            this.label7.Location = new System.Drawing.Point(6, 16);
-            this.label7.Name = "label7";
-            this.label7.Size = new System.Drawing.Size(48, 23);
-            this.label7.TabIndex = 1;
-            this.label7.Text = "Serial #";
+            this.labelSerial.Location = new System.Drawing.Point(6, 16);
+            this.labelSerial.Name = "labelSerial";
+            this.labelSerial.Size = new System.Drawing.Size(48, 23);
+            this.labelSerial.TabIndex = 1;
+            this.labelSerial.Text = "Serial #";
             // 
             // textBoxSerial
             // 
@@ -181,17 +181,17 @@ namespace CableFirmwareInitializer
             this.textBoxSerial.TabIndex = 0;
             this.textBoxSerial.Leave += new System.EventHandler(this.textBoxSerial_Leave);
             // 
-            // groupBox12
+            // groupBoxFirmware
             // 
-            this.groupBox12.Controls.Add(this.buttonBrowseFirmware);
-            this.groupBox12.Controls.Add(this.textBoxFirmware);
-            this.groupBox12.Controls.Add(this.buttonProgramFirmware);
-            this.groupBox12.Location = new System.Drawing.Point(12, 64);
-            this.groupBox12.Name = "groupBox12";
-            this.groupBox12.Size = new System.Drawing.Size(280, 73);
-            this.groupBox12.TabIndex = 23;
-            this.groupBox12.TabStop = false;
-            this.groupBox12.Text = "Program Firmware";
+            this.groupBoxFirmware.Controls.Add(this.buttonBrowseFirmware);
+            this.groupBoxFirmware.Controls.Add(this.textBoxFirmware);
+            this.groupBoxFirmware.Controls.Add(this.buttonProgramFirmware);
+            this.groupBoxFirmware.Location = new System.Drawing.Point(12, 64);
+            this.groupBoxFirmware.Name = "groupBoxFirmware";
+            this.groupBoxFirmware.Size = new System.Drawing.Size(280, 73);
+            this.groupBoxFirmware.TabIndex = 23;
+            this.groupBoxFirmware.TabStop = false;
+            this.groupBoxFirmware.Text = "Program Firmware";
             // 
             // textBoxFirmware
             // 
@@ -255,18 +255,18 @@ namespace CableFirmwareInitializer
             this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
             this.ClientSize = new System.Drawing.Size(634, 212);
             this.Controls.Add(this.buttonBootMode);
-            this.Controls.Add(this.groupBox12);
-            this.Controls.Add(this.groupBox8);
+            this.Controls.Add(this.groupBoxFirmware);
+            this.Controls.Add(this.groupBoxPrivateKeys);
             this.Controls.Add(this.richTextBoxLog);
             this.Controls.Add(this.buttonFTDIScan);
             this.MinimumSize = new System.Drawing.Size(650, 250);
             this.Name = "Form1";
             this.Text = "Form1";
             this.Closed += new System.EventHandler(this.Form1_Closed);
-            this.groupBox8.ResumeLayout(false);
-            this.groupBox8.PerformLayout();
-            this.groupBox12.ResumeLayout(false);
-            this.groupBox12.PerformLayout();
+            this.groupBoxPrivateKeys.ResumeLayout(false);
+            this.groupBoxPrivateKeys.PerformLayout();
+            this.groupBoxFirmware.ResumeLayout(false);
+            this.groupBoxFirmware.PerformLayout();
             this.ResumeLayout(false);
 
 		}
