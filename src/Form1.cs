@@ -419,7 +419,7 @@ namespace CableFirmwareInitializer
 						}
 						else
 						{
-							newSerialNumber[j] = (Byte) (newSerialNumber[j] + (Byte)getHexCharValue(checkChar));
+							newSerialNumber[j] = (Byte) (newSerialNumber[j] + getHexCharValue(checkChar));
 							j++;
 							secondCharacter = false;
 						}
@@ -518,7 +518,7 @@ namespace CableFirmwareInitializer
 						}
 						else
 						{
-							newSerialNumber[j] = (Byte) (newSerialNumber[j] + (Byte)getHexCharValue(checkChar));
+							newSerialNumber[j] = (Byte) (newSerialNumber[j] + getHexCharValue(checkChar));
 							j++;
 							secondCharacter = false;
 						}
