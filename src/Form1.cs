@@ -302,8 +302,8 @@ namespace CableFirmwareInitializer
 						firmwareStream.Close();
 					}
 					
-					ushort imageCRC = 0;
-					ushort imageData = 0;
+					ushort imageSum = 0;
+					ushort imageXor = 0;
 					// Sums and XORs big-endian 16-bit words over the 0xC780 bytes of code
 					// (0x2000..0xE77F). Overflow wraps mod 65536. Example: words 0x1234 and 0x0001
 					// give sum 0x1235 and XOR 0x1235.
@@ -311,18 +311,18 @@ namespace CableFirmwareInitializer
 					{
 						ushort currentData = (ushort)((firmwareDataBase[teller]*256) + firmwareDataBase[teller+1]);
 
-						imageCRC += currentData;
-						imageData ^= currentData;
+						imageSum += currentData;
+						imageXor ^= currentData;
 					}
 				
 					// Trailer at file offset 0xC780 (device address 0xE780): XOR word, then sum
 					// word, both high byte first. These bytes lie outside the summed range, so
 					// writing them does not change the checksum.
-					firmwareDataBase[0xE780-0x2000] = (byte)(imageData >> 8);
-					firmwareDataBase[0xE780-0x2000+1] = (byte)(imageData & 0xff);
+					firmwareDataBase[0xE780-0x2000] = (byte)(imageXor >> 8);
+					firmwareDataBase[0xE780-0x2000+1] = (byte)(imageXor & 0xff);
 
-					firmwareDataBase[0xE780-0x2000+2] = (byte)(imageCRC >> 8);
-					firmwareDataBase[0xE780-0x2000+3] = (byte)(imageCRC & 0xff);
+					firmwareDataBase[0xE780-0x2000+2] = (byte)(imageSum >> 8);
+					firmwareDataBase[0xE780-0x2000+3] = (byte)(imageSum & 0xff);
 
 					// Fixed two-byte marker follows the checksums. Offsets +6..+15 keep whatever
 					// the file or the 0xFF fill put there.
